@@ -324,6 +324,7 @@ namespace RAD.Windows
 			frmMsgHandler.BalloonHide			+= new EventHandler(frmMsgHandler_BalloonHide);
 			frmMsgHandler.BalloonClick			+= new EventHandler(frmMsgHandler_BalloonClick);
 			frmMsgHandler.BalloonTimeout		+= new EventHandler(frmMsgHandler_BalloonTimeout);
+			frmMsgHandler.Closing				+= new CancelEventHandler(frmMsgHandler_Closing);
 
 			if(!DesignMode)
 				IconAdd();
@@ -490,7 +491,7 @@ namespace RAD.Windows
 			// the last icon click.
 			if(ContextMenu != null)
 				if(_IconDisplayed)
-					ContextMenu.Show(frmMsgHandler, IconPosition);
+					ContextMenu.Show(frmMsgHandler, frmMsgHandler.PointToClient(IconPosition));
 		}
 
 		#endregion
@@ -618,6 +619,16 @@ namespace RAD.Windows
 				{
 					return _pointIcon;
 				}
+			}
+
+			/// <summary>
+			/// Stores the cursor position of the current message: x in the low word, y in the high
+			/// word, each a signed 16-bit value.
+			/// </summary>
+			private void SetIconLocation()
+			{
+				int pos							= GetMessagePos();
+				_pointIcon						= new Point((short)(pos & 0xFFFF), (short)(pos >> 16));
 			}
 
 			protected override void WndProc(ref System.Windows.Forms.Message m)
