@@ -216,7 +216,7 @@ public class NotificationAreaIconTests
 			MouseEventArgs doubleClick = null;
 			icon.IconDoubleClick += delegate(object sender, MouseEventArgs e) { doubleClick = e; };
 
-			Xdotool("search --sync --onlyvisible --name \"tray icon\" mousemove --window %1 5 5 click --repeat 2 --delay 80 1");
+			Click("tray icon", "--repeat 2 --delay 80 1");
 
 			Assert.True(PumpUntil(() => doubleClick != null));
 			Assert.Equal(MouseButtons.Left, doubleClick.Button);
