@@ -178,7 +178,7 @@ namespace RAD.Windows
 		#region Visible
 
 		[Category("Behavior")]
-		[DefaultValue(true)]
+		[DefaultValue(false)]
 		[Description("True if the Icon is Visible in the Notification Area")]
 		public new bool							Visible
 		{
@@ -428,7 +428,7 @@ namespace RAD.Windows
 			uNIF.cbSize							= Marshal.SizeOf(uNIF);
 
 			// While the icon is not yet shown the tooltip is only stored in the structure; the
-			// shell call is skipped.
+			// shell call is skipped, and IconAdd sends it with the icon.
 			if(_IconDisplayed)
 				Result = Shell_NotifyIcon(NOTIFYICONdwMessage.NIM_MODIFY, ref uNIF);
 		}
@@ -501,9 +501,14 @@ namespace RAD.Windows
 
 		public void IconAdd()
 		{
-			// Adding twice is a no-op, so repeated Visible = true does not create a second icon.
+			// Adding twice is a no-op, so repeated Visible = true does not create a second icon; a
+			// temporary icon that is now wanted permanently loses its balloon-only mark.
 			if(_IconDisplayed)
+			{
+				if(_IconVisible)
+					_IconVisibleForBalloonOnly	= false;
 				return;
+			}
 
 			// Nothing is added unless the icon is wanted either permanently or for a pending
 			// balloon.
@@ -515,7 +520,7 @@ namespace RAD.Windows
 			// The shell identifies the icon by hwnd plus this uID; IconRemove and BalloonDisplay
 			// rely on the same pair stored in uNIF.
 			uNIF.uID							= 1;
-			uNIF.uFlags							= NOTIFYICONuFlags.NIF_ICON | NOTIFYICONuFlags.NIF_MESSAGE;
+			uNIF.uFlags							= NOTIFYICONuFlags.NIF_ICON | NOTIFYICONuFlags.NIF_MESSAGE | NOTIFYICONuFlags.NIF_TIP;
 			uNIF.uCallbackMessage				= (IntPtr)WM_TRAY;
 			uNIF.uVersion						= NOTIFYICONuVersion.NOTIFYICON_VERSION;
 

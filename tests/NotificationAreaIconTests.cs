@@ -22,6 +22,7 @@ public class NotificationAreaIconTests
 		public IntPtr ShellIcon { get { return uNIF.hIcon; } }
 		public string ShellTip { get { return uNIF.szTip; } }
 		public int ShellInfoFlags { get { return (int)uNIF.dwInfoFlags; } }
+		public int ShellFlags { get { return (int)uNIF.uFlags; } }
 		public Form Handler { get { return frmMsgHandler; } }
 	}
 
@@ -62,6 +63,8 @@ public class NotificationAreaIconTests
 		{
 			Probe icon = Shown(container);
 			Assert.True(icon.Displayed);
+			// Visible starts false, so the designer must write Visible = true.
+			Assert.True(TypeDescriptor.GetProperties(icon)["Visible"].ShouldSerializeValue(icon));
 
 			icon.Visible = true;
 			icon.IconAdd();
@@ -106,6 +109,8 @@ public class NotificationAreaIconTests
 			icon.Tooltip = "hidden";
 			Assert.True(icon.ShellResult);
 			Assert.Equal("hidden", icon.ShellTip);
+			icon.Visible = true;
+			Assert.Equal(0x04, icon.ShellFlags & 0x04);
 		}
 	}
 
@@ -132,6 +137,13 @@ public class NotificationAreaIconTests
 				Assert.True(PumpUntil(() => timedOut));
 				Assert.True(shown);
 				Assert.False(icon.Displayed);
+
+				// Made visible while its balloon shows, the icon stays after the balloon.
+				timedOut = false;
+				icon.BalloonDisplay(NotificationAreaIcon.NOTIFYICONdwInfoFlags.NIIF_INFO, "title", "text");
+				icon.Visible = true;
+				Assert.True(PumpUntil(() => timedOut));
+				Assert.True(icon.Displayed);
 			}
 		}
 		finally
