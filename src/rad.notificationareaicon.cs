@@ -438,8 +438,8 @@ namespace RAD.Windows
 		{
 			uNIF.uFlags							= NOTIFYICONuFlags.NIF_ICON;
 			uNIF.uVersion						= NOTIFYICONuVersion.NOTIFYICON_VERSION;
-			// Throws if no Icon has been assigned, so setting Icon to null fails here.
-			uNIF.hIcon							= _Icon.Handle;
+			// Setting Icon to null sends no icon handle.
+			uNIF.hIcon							= _Icon == null ? IntPtr.Zero : _Icon.Handle;
 			uNIF.cbSize							= Marshal.SizeOf(uNIF);
 
 			if(_IconDisplayed)
@@ -460,8 +460,8 @@ namespace RAD.Windows
 			
 			uNIF.hwnd							= frmMsgHandler.Handle;
 			uNIF.uID							= 1;
-			// Requires Icon to be set, otherwise this throws before the balloon is shown.
-			uNIF.hIcon							= _Icon.Handle;
+			// Without an Icon the balloon shows on the icon added without one.
+			uNIF.hIcon							= _Icon == null ? IntPtr.Zero : _Icon.Handle;
 			uNIF.uCallbackMessage				= (IntPtr)WM_TRAY;
 			uNIF.uFlags							= NOTIFYICONuFlags.NIF_INFO;
 			uNIF.uVersion						= NOTIFYICONuVersion.NOTIFYICON_VERSION;
