@@ -644,34 +644,33 @@ namespace RAD.Windows
 					// read here.
 					case WM_TRAY:
 
-						IntPtr	lParam	= m.LParam;
 						// In this callback mode lParam carries the mouse or balloon message that
 						// occurred on the icon.
-						RAD.Windows.Forms.Win32API.WindowMessage mouseEvent	= (RAD.Windows.Forms.Win32API.WindowMessage) lParam.ToInt32();
+						WindowMessage mouseEvent	= (WindowMessage) m.LParam.ToInt32();
 						switch (mouseEvent)
 						{
-							case (RAD.Windows.Forms.Win32API.WindowMessage) BalloonMessages.NIN_BALLOONUSERCLICK:
+							case (WindowMessage) BalloonMessages.NIN_BALLOONUSERCLICK:
 								Console.WriteLine("!{0} NIN_BALLOONUSERCLICK", DateTime.Now);
 								OnBalloonClick();
 							    break;
-							case (RAD.Windows.Forms.Win32API.WindowMessage) BalloonMessages.NIN_BALLOONTIMEOUT:
+							case (WindowMessage) BalloonMessages.NIN_BALLOONTIMEOUT:
 								Console.WriteLine("!{0} NIN_BALLOONTIMEOUT", DateTime.Now);
 								OnBalloonTimeout();
 							    break;
-							case (RAD.Windows.Forms.Win32API.WindowMessage) BalloonMessages.NIN_BALLOONHIDE:
+							case (WindowMessage) BalloonMessages.NIN_BALLOONHIDE:
 								Console.WriteLine("!{0} NIN_BALLOONHIDE", DateTime.Now);
 								OnBalloonHide();
 							    break;
-							case (RAD.Windows.Forms.Win32API.WindowMessage) BalloonMessages.NIN_BALLOONSHOW:
+							case (WindowMessage) BalloonMessages.NIN_BALLOONSHOW:
 								Console.WriteLine("!{0} NIN_BALLOONSHOW", DateTime.Now);
 								OnBalloonShow();
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_MOUSEMOVE:
+							case WindowMessage.WM_MOUSEMOVE:
 								// Mouse moves report the position saved by the last button-down or
 								// double-click, not the current cursor.
 								OnIconMouseMove(MouseButtons.None, 0, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_RBUTTONDOWN:
+							case WindowMessage.WM_RBUTTONDOWN:
 								// The position is captured on button-down and double-click;
 								// button-up and click reuse it, so a click reports where the press
 								// happened.
@@ -679,43 +678,43 @@ namespace RAD.Windows
 								Console.WriteLine("!{0} WM_RBUTTONDOWN", DateTime.Now);
 								OnIconMouseDown(MouseButtons.Right, 1, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_RBUTTONUP:
+							case WindowMessage.WM_RBUTTONUP:
 								Console.WriteLine("!{0} WM_RBUTTONUP", DateTime.Now);
 								OnIconMouseUp(MouseButtons.Right, 1, _pointIcon.X, _pointIcon.Y, 0);
 								// A click is raised on every button-up, right after mouse-up, with
 								// no check that a matching press came first.
 								OnIconClick(MouseButtons.Right, 1, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_RBUTTONDBLCLK:
+							case WindowMessage.WM_RBUTTONDBLCLK:
 								SetIconLocation();
 								Console.WriteLine("!{0} WM_RBUTTONDBLCLK", DateTime.Now);
 								OnIconDoubleClick(MouseButtons.Right, 2, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_LBUTTONDOWN:
+							case WindowMessage.WM_LBUTTONDOWN:
 								SetIconLocation();
 								Console.WriteLine("!{0} WM_LBUTTONDOWN", DateTime.Now);
 								OnIconMouseDown(MouseButtons.Left, 1, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_LBUTTONUP:
+							case WindowMessage.WM_LBUTTONUP:
 								OnIconMouseUp(MouseButtons.Left, 1, _pointIcon.X, _pointIcon.Y, 0);
 								OnIconClick(MouseButtons.Left, 1, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_LBUTTONDBLCLK:
+							case WindowMessage.WM_LBUTTONDBLCLK:
 								SetIconLocation();
 								Console.WriteLine("!{0} WM_LBUTTONDBLCLK", DateTime.Now);
 								OnIconDoubleClick(MouseButtons.Left, 2, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_MBUTTONDOWN:
+							case WindowMessage.WM_MBUTTONDOWN:
 								SetIconLocation();
 								Console.WriteLine("!{0} WM_MBUTTONDOWN", DateTime.Now);
 								OnIconMouseDown(MouseButtons.Middle, 1, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_MBUTTONUP:
+							case WindowMessage.WM_MBUTTONUP:
 								Console.WriteLine("!{0} WM_MBUTTONUP", DateTime.Now);
 								OnIconMouseUp(MouseButtons.Middle, 1, _pointIcon.X, _pointIcon.Y, 0);
 								OnIconClick(MouseButtons.Middle, 1, _pointIcon.X, _pointIcon.Y, 0);
 							    break;
-							case RAD.Windows.Forms.Win32API.WindowMessage.WM_MBUTTONDBLCLK:
+							case WindowMessage.WM_MBUTTONDBLCLK:
 								SetIconLocation();
 								Console.WriteLine("!{0} WM_MBUTTONDBLCLK", DateTime.Now);
 								OnIconDoubleClick(MouseButtons.Middle, 2, _pointIcon.X, _pointIcon.Y, 0);
