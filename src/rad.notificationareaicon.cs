@@ -740,8 +740,7 @@ namespace RAD.Windows
 			{
 				if(IconClick != null)
 				{
-					MouseEventArgs e = new MouseEventArgs(button, clicks, x, y, delta);
-					IconClick(this, e);
+					IconClick(this, new MouseEventArgs(button, clicks, x, y, delta));
 				}
 			}
 
@@ -749,8 +748,7 @@ namespace RAD.Windows
 			{
 				if(IconDoubleClick != null)
 				{
-					MouseEventArgs e = new MouseEventArgs(button, clicks, x, y, delta);
-					IconDoubleClick(this, e);
+					IconDoubleClick(this, new MouseEventArgs(button, clicks, x, y, delta));
 				}
 			}
 
@@ -758,8 +756,7 @@ namespace RAD.Windows
 			{
 				if(IconMouseDown != null)
 				{
-					MouseEventArgs e = new MouseEventArgs(button, clicks, x, y, delta);
-					IconMouseDown(this, e);
+					IconMouseDown(this, new MouseEventArgs(button, clicks, x, y, delta));
 				}
 			}
 
@@ -767,8 +764,7 @@ namespace RAD.Windows
 			{
 				if(IconMouseUp != null)
 				{
-					MouseEventArgs e = new MouseEventArgs(button, clicks, x, y, delta);
-					IconMouseUp(this, e);
+					IconMouseUp(this, new MouseEventArgs(button, clicks, x, y, delta));
 				}
 			}
 
@@ -776,8 +772,7 @@ namespace RAD.Windows
 			{
 				if(IconMouseMove != null)
 				{
-					MouseEventArgs e = new MouseEventArgs(button, clicks, x, y, delta);
-					IconMouseMove(this, e);
+					IconMouseMove(this, new MouseEventArgs(button, clicks, x, y, delta));
 				}
 			}
 
@@ -785,8 +780,7 @@ namespace RAD.Windows
 			{
 				if(BalloonShow != null)
 				{
-					EventArgs e = new EventArgs();
-					BalloonShow(this, e);
+					BalloonShow(this, new EventArgs());
 				}
 			}
 
@@ -794,8 +788,7 @@ namespace RAD.Windows
 			{
 				if(BalloonHide != null)
 				{
-					EventArgs e = new EventArgs();
-					BalloonHide(this, e);
+					BalloonHide(this, new EventArgs());
 				}
 			}
 
@@ -803,8 +796,7 @@ namespace RAD.Windows
 			{
 				if(BalloonClick != null)
 				{
-					EventArgs e = new EventArgs();
-					BalloonClick(this, e);
+					BalloonClick(this, new EventArgs());
 				}
 			}
 
@@ -812,8 +804,7 @@ namespace RAD.Windows
 			{
 				if(BalloonTimeout != null)
 				{
-					EventArgs e = new EventArgs();
-					BalloonTimeout(this, e);
+					BalloonTimeout(this, new EventArgs());
 				}
 			}
 
