@@ -180,7 +180,7 @@ namespace RAD.Windows
 		[Category("Behavior")]
 		[DefaultValue(false)]
 		[Description("True if the Icon is Visible in the Notification Area")]
-		public new bool							Visible
+		public bool								Visible
 		{
 			get
 			{
